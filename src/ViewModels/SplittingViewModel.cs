@@ -3684,6 +3684,8 @@ x.FileName.Equals(file.FileName, StringComparison.OrdinalIgnoreCase));
                         if (first)
                         {
                             worksheet = firstSheet;
+                            // The default sheet's own name must not count as a clash.
+                            worksheet.Name = string.Empty;
                             worksheet.Name = MakeValidSheetName(sheetName, workbook);
                             first = false;
                         }

@@ -1,0 +1,10 @@
+namespace PstSplit.Views
+{
+    public partial class HomeView : System.Windows.Controls.UserControl
+    {
+        public HomeView()
+        {
+            InitializeComponent();
+        }
+    }
+}
