@@ -20,7 +20,7 @@ namespace Aspose.Cells
 
     public class CellsException : Exception
     {
-        public CellsException(ExceptionType code, string message) : base(message)
+        internal CellsException(ExceptionType code, string message) : base(message)
         {
             Code = code;
         }

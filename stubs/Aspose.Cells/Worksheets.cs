@@ -90,10 +90,10 @@ namespace Aspose.Cells
 
     public struct CellArea
     {
-        public int StartRow;
-        public int StartColumn;
-        public int EndRow;
-        public int EndColumn;
+        internal int StartRow;
+        internal int StartColumn;
+        internal int EndRow;
+        internal int EndColumn;
 
         public static CellArea CreateCellArea(int startRow, int startColumn, int endRow, int endColumn) =>
             new CellArea { StartRow = startRow, StartColumn = startColumn, EndRow = endRow, EndColumn = endColumn };
