@@ -1,6 +1,7 @@
 // Part of the working replacement for the outside spreadsheet library (Aspose.Cells): writes an
 // OpenDocument spreadsheet (a zip with mimetype, META-INF/manifest.xml and content.xml), as no
 // served package writes one.
+// A formula cell is written as its last result: the program writes only values to this format.
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
@@ -16,7 +17,6 @@ namespace Aspose.Cells
         private const string Text = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
         private const string StyleNs = "urn:oasis:names:tc:opendocument:xmlns:style:1.0";
         private const string Manifest = "urn:oasis:names:tc:opendocument:xmlns:manifest:1.0";
-        private const string OpenFormula = "urn:oasis:names:tc:opendocument:xmlns:of:1.2";
 
         public static void Write(string path, WorksheetCollection sheets)
         {
@@ -59,7 +59,6 @@ namespace Aspose.Cells
             xml.WriteAttributeString("xmlns", "table", null, Table);
             xml.WriteAttributeString("xmlns", "text", null, Text);
             xml.WriteAttributeString("xmlns", "style", null, StyleNs);
-            xml.WriteAttributeString("xmlns", "of", null, OpenFormula);
             xml.WriteAttributeString("office", "version", Office, "1.2");
 
             // One column style for each width that AutoFitColumns gave.
@@ -142,12 +141,6 @@ namespace Aspose.Cells
         private static void WriteCell(XmlWriter xml, Cell cell)
         {
             xml.WriteStartElement("table-cell", Table);
-
-            if (cell.IsFormula)
-            {
-                xml.WriteAttributeString("formula", Table, "of:=" + FormulaText.Rewrite(
-                    cell.Formula.Substring(1), ";", (sheet, reference, row, column) => $"[{sheet}.{reference}]"));
-            }
 
             switch (cell.Value)
             {

@@ -1,5 +1,6 @@
 // Part of the working replacement for the outside spreadsheet library (Aspose.Cells): writes the
 // XML Spreadsheet 2003 format, as no served package writes it.
+// A formula cell is written as its last result: the program writes only values to this format.
 using System.Globalization;
 using System.Xml;
 
@@ -75,13 +76,6 @@ namespace Aspose.Cells
             int style = formats.IndexOf(cell.NumberFormat);
             if (style >= 0)
                 xml.WriteAttributeString("StyleID", Ss, "s" + (style + 1));
-
-            // This format writes references as R1C1.
-            if (cell.IsFormula)
-            {
-                xml.WriteAttributeString("Formula", Ss, "=" + FormulaText.Rewrite(
-                    cell.Formula.Substring(1), ",", (sheet, reference, row, col) => (sheet == "" ? "" : sheet + "!") + $"R{row}C{col}"));
-            }
 
             var (type, text) = cell.Value switch
             {
