@@ -81,14 +81,12 @@ namespace Aspose.Cells
         {
             double number => number,
             DateTime date => date.ToOADate(),
-            bool flag => flag ? 1 : 0,
             _ => 0
         };
 
         public DateTime DateTimeValue => Value switch
         {
             DateTime date => date,
-            double number => DateTime.FromOADate(number),
             _ => DateTime.MinValue
         };
 
