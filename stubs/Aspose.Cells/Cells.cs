@@ -1,6 +1,7 @@
 // Working replacement for the cell model of the outside spreadsheet library (Aspose.Cells), which
 // is not to be had here: a sheet's cells are kept in memory, free of any file format, so that they
 // can be read from one format, copied between workbooks and saved in another.
+using System.Text.RegularExpressions;
 using NPOI.SS.UserModel;
 
 namespace Aspose.Cells
@@ -99,9 +100,18 @@ namespace Aspose.Cells
         {
             string text => text,
             bool flag => flag ? "TRUE" : "FALSE",
-            double or DateTime => (_formatter ??= new DataFormatter()).FormatRawCellContents(DoubleValue, -1, NumberFormat),
+            double or DateTime => WithLeadingZero((_formatter ??= new DataFormatter()).FormatRawCellContents(DoubleValue, -1, NumberFormat)),
             _ => string.Empty
         };
+
+        /// <summary>
+        /// NPOI shows a General number between -1 and 1 without its leading zero (".25"); Excel
+        /// shows "0.25" and "-0.5".
+        /// </summary>
+        private string WithLeadingZero(string shown) =>
+            Value is double number && Math.Abs(number) < 1 && NumberFormat == Style.General
+                ? Regex.Replace(shown, @"^(-?)(?=[^\d-])", "${1}0")
+                : shown;
 
         /// <summary>
         /// Text is stored as text, never turned into a number; null or "" empties the cell.
