@@ -237,8 +237,9 @@ namespace PstSplit.ViewModels
                     MainViewModel.Instance.CurrentView = MainViewModel.Instance.HomePage;
                 }
             });
-            // Cancels the token first and then sets the UI to aborted. The worker notices the stop
-            // at its next check, so the row in progress may still finish.
+            // Cancels the token and stops the live progress timer first, then sets the UI to
+            // aborted. The worker notices the stop at its next check, so the row in progress may
+            // still finish.
             StopCommand = new RelayCommand(o =>
             {
                 if (MessageBox.Show(
@@ -250,6 +251,7 @@ namespace PstSplit.ViewModels
                     return;
 
                 _cts.Cancel();
+                StopLiveProgressTimer();
 
                 RunOnUI(() =>
                 {
@@ -875,10 +877,8 @@ namespace PstSplit.ViewModels
         /// </summary>
         private void CreateOutputFolders()
         {
-            // hh is a 12-hour clock with no AM/PM, so runs 12 hours apart on the same day give the
-            // same folder name, and Directory.CreateDirectory reuses it.
             string timeStamp = DateTime.Now
-                .ToString("yyyyMMdd-hh-mm-ss");
+                .ToString("yyyyMMdd-HH-mm-ss");
 
             string baseDestination = DestinationPath;
 
@@ -3036,6 +3036,7 @@ namespace PstSplit.ViewModels
                         finally
                         {
                             processedFiles++;
+                            RunOnUI(() => ProcessedCount = processedFiles);
 
                             ReleaseLargeFileMemory();
                         }
@@ -3350,6 +3351,7 @@ x.FileName.Equals(file.FileName, StringComparison.OrdinalIgnoreCase));
                         finally
                         {
                             processedFiles++;
+                            RunOnUI(() => ProcessedCount = processedFiles);
 
                             ReleaseLargeFileMemory();
                         }
