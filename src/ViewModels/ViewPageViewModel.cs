@@ -472,13 +472,18 @@ public class ViewPageViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Falls through to Row when neither record nor size mode is set, even if all three flags are
-    /// false.
+    /// When splitting, falls through to Row when neither record nor size mode is set, even if all
+    /// three flags are false.
     /// </summary>
     private SplitOptions GetSplitOptions()
     {
         SplitOptions options = new SplitOptions();
-        if (IsSplitByRecord)
+        if (!Split)
+        {
+            // Merging reads only the header settings below; the split fields, which Validate
+            // leaves unchecked then, are not parsed.
+        }
+        else if (IsSplitByRecord)
         {
             options.SplitType = SplitType.Record;
             options.RecordCount = int.Parse(RecordCount);

@@ -51,7 +51,8 @@ namespace PstSplit.Views
 
 
         /// <summary>
-        /// Minus and decimal keys are blocked here as well as in PreviewTextInput. Editing and
+        /// Minus and decimal keys are blocked here as well as in PreviewTextInput, and so is the
+        /// space bar, which a text box takes without raising PreviewTextInput. Editing and
         /// navigation keys return early and always pass.
         /// </summary>
         private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -73,8 +74,9 @@ namespace PstSplit.Views
                 return;
             }
 
-            // Запрещаем клавиши минуса и десятичной точки
-            if (e.Key == Key.Subtract ||
+            // Запрещаем клавиши минуса и десятичной точки, и пробел
+            if (e.Key == Key.Space ||
+                e.Key == Key.Subtract ||
                 e.Key == Key.OemMinus ||
                 e.Key == Key.Decimal ||
                 e.Key == Key.OemPeriod)

@@ -1,7 +1,8 @@
 namespace PDF_Split_and_Merge.Models
 {
     /// <summary>
-    /// None is never assigned by the options page, which always picks Record, Size or Row.
+    /// None is never assigned by the options page: it stays when merging, and splitting picks
+    /// Record, Size or Row.
     /// </summary>
     public enum SplitType
     {
