@@ -351,6 +351,14 @@ namespace PstSplit.ViewModels
                     ExcelFiles.Remove(item);
                 }
 
+                // A removed file stays neither the selection nor the preview, so a later add can
+                // become the preview again.
+                if (selectedItems.Any(x => x == SelectedExcel || x.Path == PreviewFile))
+                {
+                    SelectedExcel = null;
+                    PreviewFile = null;
+                }
+
                 RefreshIsAllSelected();
                 FlushMemory();
             }
