@@ -444,10 +444,11 @@ namespace PstSplit.ViewModels
                 var processedFile = ProcessedFiles
                     .FirstOrDefault(x => x.FileName.Equals(fileName, StringComparison.OrdinalIgnoreCase));
 
-                // A row already marked Completed keeps its final count; only rows still in
-                // progress are updated.
+                // A row with a final status keeps it and its count; only rows still Pending or
+                // Processing are updated.
                 if (processedFile != null &&
-                    !string.Equals(processedFile.Status, "Completed", StringComparison.OrdinalIgnoreCase))
+                    (string.Equals(processedFile.Status, "Pending", StringComparison.OrdinalIgnoreCase) ||
+                     string.Equals(processedFile.Status, "Processing", StringComparison.OrdinalIgnoreCase)))
                 {
                     processedFile.Recordrow = (int)Math.Min(currentFileRows, int.MaxValue);
                     processedFile.Status = "Processing";
@@ -778,6 +779,10 @@ namespace PstSplit.ViewModels
                             continue;
                         }
 
+                        // The split methods record their own result; only a "Completed" one
+                        // raises _successCount, which this worker thread alone changes.
+                        int successBefore = _successCount;
+
                         if (_isSplit)
                         {
                             SplitExcel(excel);
@@ -802,11 +807,14 @@ namespace PstSplit.ViewModels
                             return;
                         }
 
-                        UpdateProcessedFileStatus(excel.FileName, "Completed");
+                        bool splitCompleted = _successCount > successBefore;
+
+                        if (splitCompleted)
+                            UpdateProcessedFileStatus(excel.FileName, "Completed");
 
                         RunOnUI(() =>
                         {
-                            CurrentFileStatus = "Completed";
+                            CurrentFileStatus = splitCompleted ? "Completed" : "Failed";
                         });
 
                         _completedFiles++;
@@ -982,8 +990,10 @@ namespace PstSplit.ViewModels
         #region Finish
 
         /// <summary>
-        /// Reached only when no stop was requested. Rows still Pending or Processing are marked
-        /// Completed, which covers the merge row lists whose final status was never set.
+        /// Reached only when no stop was requested. Rows still Processing are marked Completed,
+        /// which covers the merge row lists whose final status was never set; rows still Pending
+        /// were never processed, as after a licence refusal, and stay so. Any file or merge that
+        /// recorded a failure turns the final message into a warning.
         /// </summary>
         private void FinishProcess()
         {
@@ -1011,18 +1021,17 @@ namespace PstSplit.ViewModels
 
                     foreach (var file in ProcessedFiles)
                     {
-                        if (string.Equals(file.Status, "Processing", StringComparison.OrdinalIgnoreCase) ||
-                            string.Equals(file.Status, "Pending", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(file.Status, "Processing", StringComparison.OrdinalIgnoreCase))
                         {
                             file.Status = "Completed";
                         }
                     }
 
                     MessageBox.Show(
-                        "Process successfully completed",
+                        _failedCount == 0 ? "Process successfully completed" : "Process completed with errors",
                         PstSplit.ToolDetails.CToolDetails.ToolTile,
                         MessageBoxButton.OK,
-                        MessageBoxImage.Information
+                        _failedCount == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning
                     );
                 });
 
@@ -2173,7 +2182,7 @@ namespace PstSplit.ViewModels
                 if (outputType == "CSV" || outputType == "TXT")
                 {
                     // CSV, TXT and XML hold one sheet, so only the first entry of outputSheets is
-                    // written. The record count below still counts every sheet in the part.
+                    // written and counted.
                     var firstSheet = outputSheets.First();
 
                     if (outputType == "CSV")
@@ -2189,7 +2198,7 @@ namespace PstSplit.ViewModels
                             firstSheet.Value);
                     }
 
-                    UpdateMultiSheetRecordCount(source, outputSheets);
+                    UpdateMultiSheetRecordCount(source, outputSheets.Take(1).ToDictionary(x => x.Key, x => x.Value));
 
                     return;
                 }
@@ -2226,7 +2235,9 @@ namespace PstSplit.ViewModels
                         SaveXml(
                             outputBasePath + ".xml",
                             firstXmlSheet.Value);
-                        break;
+
+                        UpdateMultiSheetRecordCount(source, outputSheets.Take(1).ToDictionary(x => x.Key, x => x.Value));
+                        return;
 
                     // An unrecognised output type goes by the source extension: .xls stays .xls,
                     // and everything else becomes .xlsx.
@@ -3181,9 +3192,8 @@ namespace PstSplit.ViewModels
                                     int headerRows = 0;
 
                                     // headerRows here is the record count for the sheet: the total
-                                    // rows minus the kept header rows, or minus one row when
-                                    // headers are off. Example: 12 rows with 2 header rows gives
-                                    // 10.
+                                    // rows minus the kept header rows, or every row when headers
+                                    // are off. Example: 12 rows with 2 header rows gives 10.
                                     if (HasHeaderRowEnabled)
                                     {
                                         int keepFirstRows =
@@ -3194,10 +3204,7 @@ namespace PstSplit.ViewModels
                                     }
                                     else
                                     {
-                                        headerRows =
-                                            totalSourceRows > 0
-                                            ? totalSourceRows - 1
-                                            : 0;
+                                        headerRows = totalSourceRows;
                                     }
                                     if (_isDemoVersion)
                                     {
@@ -3559,18 +3566,12 @@ x.FileName.Equals(file.FileName, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
-        /// Reads the first row of the first sheet as column headers, trimmed. TxtLoadOptions with a
-        /// comma separator makes Aspose load the file as comma-delimited text.
+        /// Reads the first row of the first sheet as column headers, trimmed. The workbook is
+        /// opened as the .xls or .xlsx file it is, like every other source.
         /// </summary>
         private string[] GetHeader(string path)
         {
-            var loadOptions = new Aspose.Cells.TxtLoadOptions
-            {
-                Separator = ',',
-                Encoding = Encoding.UTF8
-            };
-
-            using (var workbook = new Aspose.Cells.Workbook(path, loadOptions))
+            using (var workbook = new Aspose.Cells.Workbook(path))
             {
                 var worksheet = workbook.Worksheets[0];
                 int columnCount = worksheet.Cells.MaxDataColumn + 1;

@@ -1,8 +1,6 @@
 // Working replacement for the workbook of the outside spreadsheet library (Aspose.Cells), which is
-// not to be had here. It reads .xls and .xlsx through NPOI, or a file as delimited text, into its
-// own model and saves that model as .xlsx, .xls (NPOI), OpenDocument or XML Spreadsheet 2003.
-using System.Text;
-
+// not to be had here. It reads .xls and .xlsx through NPOI into its own model and saves that model
+// as .xlsx, .xls (NPOI), OpenDocument or XML Spreadsheet 2003.
 namespace Aspose.Cells
 {
     public enum SaveFormat
@@ -36,16 +34,6 @@ namespace Aspose.Cells
         public string Password { get; set; }
     }
 
-    /// <summary>
-    /// Loads the file as delimited text into one sheet.
-    /// </summary>
-    public class TxtLoadOptions : LoadOptions
-    {
-        public char Separator { get; set; } = ',';
-
-        public Encoding Encoding { get; set; } = Encoding.UTF8;
-    }
-
     public class Workbook : IDisposable
     {
         /// <summary>
@@ -65,10 +53,7 @@ namespace Aspose.Cells
         /// </summary>
         public Workbook(string path, LoadOptions options)
         {
-            if (options is TxtLoadOptions text)
-                ReadDelimitedText(path, text);
-            else
-                NpoiFormat.Read(path, options?.Password, Worksheets);
+            NpoiFormat.Read(path, options?.Password, Worksheets);
         }
 
         public WorksheetCollection Worksheets { get; } = new WorksheetCollection();
@@ -92,53 +77,6 @@ namespace Aspose.Cells
         public void Dispose()
         {
             Worksheets.Clear();
-        }
-
-        private void ReadDelimitedText(string path, TxtLoadOptions options)
-        {
-            var cells = Worksheets[Worksheets.Add()].Cells;
-            var lines = File.ReadAllLines(path, options.Encoding ?? Encoding.UTF8);
-
-            for (int row = 0; row < lines.Length; row++)
-            {
-                var fields = SplitFields(lines[row], options.Separator).ToList();
-                for (int column = 0; column < fields.Count; column++)
-                    cells[row, column].PutValue(fields[column]);
-            }
-        }
-
-        /// <summary>
-        /// Splits one line at the separator; a field may be quoted, with "" standing for a quote.
-        /// </summary>
-        private static IEnumerable<string> SplitFields(string line, char separator)
-        {
-            var field = new StringBuilder();
-            bool quoted = false;
-
-            for (int i = 0; i < line.Length; i++)
-            {
-                char ch = line[i];
-                if (ch == '"' && quoted && i + 1 < line.Length && line[i + 1] == '"')
-                {
-                    field.Append('"');
-                    i++;
-                }
-                else if (ch == '"')
-                {
-                    quoted = !quoted;
-                }
-                else if (ch == separator && !quoted)
-                {
-                    yield return field.ToString();
-                    field.Clear();
-                }
-                else
-                {
-                    field.Append(ch);
-                }
-            }
-
-            yield return field.ToString();
         }
     }
 
