@@ -353,7 +353,7 @@ namespace PstSplit.ViewModels
 
                 // A removed file stays neither the selection nor the preview, so a later add can
                 // become the preview again.
-                if (selectedItems.Any(x => x == SelectedExcel || x.Path == PreviewFile))
+                if (selectedItems.Any(x => x.Path == PreviewFile))
                 {
                     SelectedExcel = null;
                     PreviewFile = null;
