@@ -762,7 +762,7 @@ namespace PstSplit.ViewModels
                             UpdateProcessedFileStatus(excel.FileName, "Processing");
                         });
 
-                        if (!ValidateSourceexcel(excel))
+                        if (!ValidateSourceExcel(excel))
                         {
                             UpdateProcessedFileStatus(excel.FileName, "Source file not found");
 
@@ -932,7 +932,7 @@ namespace PstSplit.ViewModels
         /// <summary>
         /// Falls back to the run folder when no subfolder was made for this path.
         /// </summary>
-        private string GetexcelOutputFolder(ExcelFile excel)
+        private string GetExcelOutputFolder(ExcelFile excel)
         {
             if (!_splitOptions.CreateFolder)
                 return _sessionFolder;
@@ -945,7 +945,7 @@ namespace PstSplit.ViewModels
         private string BuildOutputPath(ExcelFile excel, string fileName)
         {
             return Path.Combine(
-            GetexcelOutputFolder(excel),
+            GetExcelOutputFolder(excel),
             fileName);
         }
 
@@ -1054,7 +1054,7 @@ namespace PstSplit.ViewModels
         /// A missing source is reported and also removed from the home page list, so a new run does
         /// not pick it up again.
         /// </summary>
-        private bool ValidateSourceexcel(ExcelFile excel)
+        private bool ValidateSourceExcel(ExcelFile excel)
         {
             if (File.Exists(excel.Path))
                 return true;
@@ -1386,7 +1386,7 @@ namespace PstSplit.ViewModels
                                 break;
 
                             {
-                                var outputFolder = GetexcelOutputFolder(excel);
+                                var outputFolder = GetExcelOutputFolder(excel);
                                 // fileIndex + 1 gives 1-based file names, for example book_1,
                                 // book_2.
                                 SaveOutputFile(excel, outputSheets, outputFolder, fileIndex + 1);
@@ -1597,7 +1597,7 @@ namespace PstSplit.ViewModels
                                 break;
 
                             {
-                                var outputFolder = GetexcelOutputFolder(excel);
+                                var outputFolder = GetExcelOutputFolder(excel);
 
                                 // outputIndex moves only when a file is really saved, so the file
                                 // names stay consecutive.
@@ -1770,7 +1770,7 @@ namespace PstSplit.ViewModels
                         if (outputSheets.Count == 0)
                             break;
 
-                        var outputFolder = GetexcelOutputFolder(excel);
+                        var outputFolder = GetExcelOutputFolder(excel);
 
                         SaveOutputFile(excel, outputSheets, outputFolder, outputIndex);
 
