@@ -8,7 +8,7 @@ namespace PstSplit.ToolDetails
         /// <summary>
         /// Used as the caption of error message boxes raised by the view models.
         /// </summary>
-        public static string ToolTile { get; } = "Solrevo Excel Split and Merge";
+        public static string ToolTitle { get; } = "Solrevo Excel Split and Merge";
         public static int ToolId= 50;
         public static string ToolName= "Solrevo Excel Split and Merge";
         public static int ModuleId= 54;

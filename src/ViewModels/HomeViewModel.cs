@@ -113,7 +113,7 @@ namespace PstSplit.ViewModels
                                     {
                                         System.Windows.MessageBox.Show($"This Excel file is already added:\n{
                                             Path.GetFileName(fileName)}",
-                                            CToolDetails.ToolTile,
+                                            CToolDetails.ToolTitle,
                                             MessageBoxButton.OK,
                                             MessageBoxImage.Information);
 
@@ -126,7 +126,7 @@ namespace PstSplit.ViewModels
                                     {
                                         System.Windows.MessageBox.Show($"This Excel file is corrupted or cannot be read:\n{
                                             Path.GetFileName(fileName)}",
-                                            CToolDetails.ToolTile,
+                                            CToolDetails.ToolTitle,
                                             MessageBoxButton.OK,
                                             MessageBoxImage.Warning);
 
@@ -172,7 +172,7 @@ namespace PstSplit.ViewModels
                     catch (Exception ex)
                     {
                         CLogger.GetObject().WriteLog(ex.ToString());
-                        System.Windows.MessageBox.Show("Unable to read Excel file.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                        System.Windows.MessageBox.Show("Unable to read Excel file.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }, o => true);
                 AddFolderCommand = new RelayCommand(o =>
@@ -208,7 +208,7 @@ namespace PstSplit.ViewModels
                                     {
                                         System.Windows.MessageBox.Show($"This Excel file is corrupted or cannot be read:\n{
                                             Path.GetFileName(fileName)}",
-                                            CToolDetails.ToolTile,
+                                            CToolDetails.ToolTitle,
                                             MessageBoxButton.OK,
                                             MessageBoxImage.Warning);
                                         continue;
@@ -247,7 +247,7 @@ namespace PstSplit.ViewModels
                     catch (Exception ex)
                     {
                         CLogger.GetObject().WriteLog(ex.ToString());
-                        System.Windows.MessageBox.Show("Unable to read Excel files from folder.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                        System.Windows.MessageBox.Show("Unable to read Excel files from folder.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }, o => true);
                 RemoveCommand = new RelayCommand(o =>
@@ -276,7 +276,7 @@ namespace PstSplit.ViewModels
                         {
                             System.Windows.MessageBox.Show(
                                 "No valid Excel files are available.",
-                                CToolDetails.ToolTile,
+                                CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Information);
                             return;
@@ -287,7 +287,7 @@ namespace PstSplit.ViewModels
                         {
                             System.Windows.MessageBox.Show(
                                 "Merge requires at least two Excel files.",
-                                CToolDetails.ToolTile,
+                                CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Information);
 
@@ -374,7 +374,7 @@ namespace PstSplit.ViewModels
             {
                 MessageBoxResult result = System.Windows.MessageBox.Show(
                     "Do you want to remove all Excel files?",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
@@ -673,7 +673,7 @@ namespace PstSplit.ViewModels
                     {
                         string input = Microsoft.VisualBasic.Interaction.InputBox(
                             $"'{Path.GetFileName(filePath)}' is password protected.\n\nEnter Excel password:",
-                            CToolDetails.ToolTile,
+                            CToolDetails.ToolTitle,
                             "");
 
                         // An empty or whitespace answer, including Cancel, ends the prompt loop.
@@ -699,7 +699,7 @@ namespace PstSplit.ViewModels
 
                         // A wrong password shows a warning and asks again; any other load error
                         // ends the loop with false.
-                        System.Windows.MessageBox.Show($"Incorrect password.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        System.Windows.MessageBox.Show($"Incorrect password.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
 
                     }
                     catch (Exception innerEx)

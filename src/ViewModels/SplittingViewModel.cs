@@ -244,7 +244,7 @@ namespace PstSplit.ViewModels
             {
                 if (MessageBox.Show(
                     "Are you sure you want to stop the process?",
-                    PstSplit.ToolDetails.CToolDetails.ToolTile,
+                    PstSplit.ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question
                 ) != MessageBoxResult.Yes)
@@ -526,7 +526,7 @@ namespace PstSplit.ViewModels
                 {
                     MessageBox.Show(
                         "Demo version processes only the first 25 records.\nProfessional version processes all records.",
-                        PstSplit.ToolDetails.CToolDetails.ToolTile,
+                        PstSplit.ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information
                     );
@@ -602,7 +602,7 @@ namespace PstSplit.ViewModels
 
                 MessageBox.Show(
                     "Processing cancelled.",
-                    PstSplit.ToolDetails.CToolDetails.ToolTile,
+                    PstSplit.ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information
                 );
@@ -623,7 +623,7 @@ namespace PstSplit.ViewModels
 
                 MessageBox.Show(
                     ex.Message,
-                    PstSplit.ToolDetails.CToolDetails.ToolTile,
+                    PstSplit.ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error
                 );
@@ -738,7 +738,7 @@ namespace PstSplit.ViewModels
                                 {
                                     MessageBox.Show(
                                         errorAddingThisFileInLic,
-                                        PstSplit.ToolDetails.CToolDetails.ToolTile,
+                                        PstSplit.ToolDetails.CToolDetails.ToolTitle,
                                         MessageBoxButton.OK,
                                         MessageBoxImage.Information
                                     );
@@ -1029,7 +1029,7 @@ namespace PstSplit.ViewModels
 
                     MessageBox.Show(
                         _failedCount == 0 ? "Process successfully completed" : "Process completed with errors",
-                        PstSplit.ToolDetails.CToolDetails.ToolTile,
+                        PstSplit.ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         _failedCount == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning
                     );
@@ -3513,7 +3513,7 @@ x.FileName.Equals(file.FileName, StringComparison.OrdinalIgnoreCase));
             {
                 MessageBox.Show(
                     "Unable to open destination path.\n" + ex.Message,
-                    PstSplit.ToolDetails.CToolDetails.ToolTile,
+                    PstSplit.ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information
                 );

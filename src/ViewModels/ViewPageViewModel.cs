@@ -66,7 +66,7 @@ public class ViewPageViewModel : ViewModelBase
                 CLogger.GetObject().WriteLog(ex.ToString());
                  
                 
-                MessageBox.Show(ex.Message, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         });
 
@@ -108,7 +108,7 @@ public class ViewPageViewModel : ViewModelBase
                 CLogger.GetObject().WriteLog(ex.ToString());
                  
                 
-                 MessageBox.Show(ex.Message, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+                 MessageBox.Show(ex.Message, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         });
     }

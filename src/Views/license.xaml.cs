@@ -34,7 +34,7 @@ namespace PstSplit.Views
                     string licenseKey = tbLicenseKey.Text.Trim();
                     if (string.IsNullOrWhiteSpace(licenseKey))
                     {
-                        MessageBox.Show("Please enter a license key.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                        MessageBox.Show("Please enter a license key.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
 
@@ -49,7 +49,7 @@ namespace PstSplit.Views
                     // and moved since is rejected here, before the controller is called.
                     if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
                     {
-                        MessageBox.Show("Please select a valid license file.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                        MessageBox.Show("Please select a valid license file.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
 
@@ -60,11 +60,11 @@ namespace PstSplit.Views
                 // falls back to the generic message.
                 if (!isActivated)
                 {
-                    MessageBox.Show(string.IsNullOrWhiteSpace(result) ? "License activation failed." : result, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(string.IsNullOrWhiteSpace(result) ? "License activation failed." : result, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
-                MessageBox.Show("License activated successfully.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show("License activated successfully.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // The window closes only after a successful activation. Failures and exceptions
                 // leave it open.
@@ -72,7 +72,7 @@ namespace PstSplit.Views
             }
             catch (Exception ex)
             {
-                MessageBox.Show(ex.Message, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.Message, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -116,7 +116,7 @@ namespace PstSplit.Views
                 // The returned string is shown to the user as the request to hand to support.
                 string licenseKey = licenseController.GenerateCustomLicenceRequest(list);
     
-                MessageBox.Show("Please share this file with our support team: support@vendor.example " + licenseKey, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show("Please share this file with our support team: support@vendor.example " + licenseKey, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
 
             }
             catch (Exception)
