@@ -1663,7 +1663,7 @@ namespace PstSplit.ViewModels
                 ResetOutputRecordCount(excel.FileName);
 
                 long maxBytes = GetMaximumOutputBytes(
-                    _splitOptions.SizeMB,
+                    _splitOptions.Size,
                     _splitOptions.SizeUnit);
 
                 if (maxBytes <= 0)

@@ -493,7 +493,7 @@ public class ViewPageViewModel : ViewModelBase
             options.SplitType = SplitType.Size;
             // The number is stored as is; SizeUnit carries KB, MB or GB, so a value of 5 with KB
             // means five kilobytes.
-            options.SizeMB = long.Parse(FileSize);
+            options.Size = long.Parse(FileSize);
             options.SizeUnit = SelectedSizeUnit;
         }
         else

@@ -7,7 +7,7 @@ namespace PDF_Split_and_Merge.Models
     {
         public SplitType SplitType { get; set; }
         public int RecordCount { get; set; }
-        public long SizeMB { get; set; }
+        public long Size { get; set; }
         public string SizeUnit { get; set; } = string.Empty;
         public int SplitEveryRow { get; set; }
         public bool HasHeaderRow { get; set; }
