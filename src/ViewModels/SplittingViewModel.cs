@@ -2702,13 +2702,12 @@ namespace PstSplit.ViewModels
                     worksheet.Name = "Merged";
 
                     int rowIndex = 0;
-                    // firstFile becomes true after the first file, so true means "not the first
-                    // file" in the checks below.
-                    bool firstFile = false;
+                    bool afterFirstFile = false;
 
                     int totalRecordCount = 0;
 
-                    //if firstfile == false (for not the first file) and headers == true (keeping header) then copy only the rows excluding the header row(not duplicate header everytime merged), else copy the source including header
+                    // Files after the first skip their header rows when headers are kept, so the
+                    // header is not repeated; the first file is copied with its header.
                     int headerRowsToKeep = HasHeaderRowEnabled
                                     ? Math.Max(1, _splitOptions.KeepFirstRows)
                                     : 0;
@@ -2726,7 +2725,7 @@ namespace PstSplit.ViewModels
                             int totalRows = source.MaxDataRow + 1;
                             int sourceStartRow = 0;
 
-                            if (firstFile == true
+                            if (afterFirstFile
                                 && headerRowsToKeep > 0)
                             {
                                 sourceStartRow = headerRowsToKeep;
@@ -2744,7 +2743,7 @@ namespace PstSplit.ViewModels
                             // For the first file the copied header rows are taken out of the
                             // record count. Example: first file with 11 rows and 1 header counts
                             // 10.
-                            if (!firstFile
+                            if (!afterFirstFile
                                 && headerRowsToKeep > 0)
                             {
                                 dataRowsCopied -= headerRowsToKeep;
@@ -2767,8 +2766,7 @@ namespace PstSplit.ViewModels
 
                                 rowIndex += rowsToCopy;
                             }
-                            if (!firstFile)
-                                firstFile = true;
+                            afterFirstFile = true;
                         }
                         fileCount++;
                         ReleaseLargeFileMemory();
@@ -2827,7 +2825,7 @@ namespace PstSplit.ViewModels
                     destWorksheet.Name = "Merged";
 
                     int rowIndex = 0;
-                    bool firstSheet = false;
+                    bool afterFirstSheet = false;
                     int recordrow = 0;
                     int processedFiles = 0;
 
@@ -2885,8 +2883,8 @@ namespace PstSplit.ViewModels
                                     var lastRow = source.Cells.MaxDataRow;
                                     var lastColumn = source.Cells.MaxDataColumn;
 
-                                    // Empty sheets are skipped without setting firstSheet, so the
-                                    // headers come from the first sheet that has data.
+                                    // Empty sheets are skipped without setting afterFirstSheet, so
+                                    // the headers come from the first sheet that has data.
                                     if (lastRow < 0 || lastColumn < 0)
                                         continue;
 
@@ -2901,7 +2899,7 @@ namespace PstSplit.ViewModels
 
                                     int startRow = 0;
 
-                                    if (HasHeaderRowEnabled && firstSheet)
+                                    if (HasHeaderRowEnabled && afterFirstSheet)
                                     {
                                         startRow = Math.Min(headerRows, totalRows);
                                     }
@@ -2954,14 +2952,14 @@ namespace PstSplit.ViewModels
 
                                         // Header rows written from the first sheet are not counted
                                         // as records.
-                                        if (!(HasHeaderRowEnabled && !firstSheet && row < headerRows))
+                                        if (!(HasHeaderRowEnabled && !afterFirstSheet && row < headerRows))
                                         {
                                             fileRecordCount++;
                                             recordrow++;
                                         }
                                     }
 
-                                    firstSheet = true;
+                                    afterFirstSheet = true;
 
                                     try
                                     {
@@ -3189,31 +3187,31 @@ namespace PstSplit.ViewModels
                                     int totalSourceRows =
                                         sourceSheet.Cells.MaxDataRow + 1;
 
-                                    int headerRows = 0;
+                                    int sheetRecordCount = 0;
 
-                                    // headerRows here is the record count for the sheet: the total
-                                    // rows minus the kept header rows, or every row when headers
-                                    // are off. Example: 12 rows with 2 header rows gives 10.
+                                    // The sheet's records are the total rows minus the kept header
+                                    // rows, or every row when headers are off. Example: 12 rows
+                                    // with 2 header rows gives 10.
                                     if (HasHeaderRowEnabled)
                                     {
                                         int keepFirstRows =
                                             Math.Max(1, _splitOptions.KeepFirstRows);
-                                        headerRows = Math.Max(
+                                        sheetRecordCount = Math.Max(
                                             0,
                                             totalSourceRows - keepFirstRows);
                                     }
                                     else
                                     {
-                                        headerRows = totalSourceRows;
+                                        sheetRecordCount = totalSourceRows;
                                     }
                                     if (_isDemoVersion)
                                     {
-                                        headerRows =
-                                            Math.Min(headerRows, DemoRowLimit);
+                                        sheetRecordCount =
+                                            Math.Min(sheetRecordCount, DemoRowLimit);
                                     }
 
-                                    fileRecordCount += headerRows;
-                                    totalRecordCount += headerRows;
+                                    fileRecordCount += sheetRecordCount;
+                                    totalRecordCount += sheetRecordCount;
 
                                     int destinationSheetIndex =
                                         workbook.Worksheets.Add();
