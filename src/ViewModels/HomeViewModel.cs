@@ -699,7 +699,7 @@ namespace PstSplit.ViewModels
 
                         // A wrong password shows a warning and asks again; any other load error
                         // ends the loop with false.
-                        System.Windows.MessageBox.Show($"Incorrect password.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        System.Windows.MessageBox.Show("Incorrect password.", CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
 
                     }
                     catch (Exception innerEx)

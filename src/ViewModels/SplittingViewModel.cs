@@ -210,7 +210,7 @@ namespace PstSplit.ViewModels
              MergeOptions mergeOptions,
              string destinationPath,
              bool isSplit,
-             bool isMerge, int Recordrow)
+             bool isMerge, int recordrow)
         {
             _selectedFiles = selectedFiles;
             _nodes = nodes;
@@ -220,7 +220,7 @@ namespace PstSplit.ViewModels
             _isMerge = isMerge;
             _destinationPath = destinationPath;
             _totalFiles = _selectedFiles.Count;
-            _recordrow = Recordrow;
+            _recordrow = recordrow;
 
             Status = "Preparing...";
 
@@ -572,7 +572,7 @@ namespace PstSplit.ViewModels
                 {
                     Progress = 0;
                     Recordrow = 0;
-                    Status = $"Processing 0%";
+                    Status = "Processing 0%";
                 });
 
                 StartLiveProgressTimer();
@@ -1385,12 +1385,9 @@ namespace PstSplit.ViewModels
                             if (outputSheets.Count == 0)
                                 break;
 
-                            {
-                                var outputFolder = GetExcelOutputFolder(excel);
-                                // fileIndex + 1 gives 1-based file names, for example book_1,
-                                // book_2.
-                                SaveOutputFile(excel, outputSheets, outputFolder, fileIndex + 1);
-                            }
+                            var outputFolder = GetExcelOutputFolder(excel);
+                            // fileIndex + 1 gives 1-based file names, for example book_1, book_2.
+                            SaveOutputFile(excel, outputSheets, outputFolder, fileIndex + 1);
                         }
                         finally
                         {
@@ -1596,15 +1593,13 @@ namespace PstSplit.ViewModels
                             if (outputSheets.Count == 0)
                                 break;
 
-                            {
-                                var outputFolder = GetExcelOutputFolder(excel);
+                            var outputFolder = GetExcelOutputFolder(excel);
 
-                                // outputIndex moves only when a file is really saved, so the file
-                                // names stay consecutive.
-                                SaveOutputFile(excel, outputSheets, outputFolder, outputIndex);
+                            // outputIndex moves only when a file is really saved, so the file
+                            // names stay consecutive.
+                            SaveOutputFile(excel, outputSheets, outputFolder, outputIndex);
 
-                                outputIndex++;
-                            }
+                            outputIndex++;
                         }
                         finally
                         {
@@ -2143,12 +2138,6 @@ namespace PstSplit.ViewModels
         {
             try
             {
-                // ---------------------------------------------------------
-                // Determine output format first.
-                // Output format selection must always be honored.
-                // excel type 'Source' can be used for all input formats.
-                // ---------------------------------------------------------
-
                 string outputType;
 
                 if (string.IsNullOrWhiteSpace(_splitOptions.OutputType) ||
@@ -2173,12 +2162,6 @@ namespace PstSplit.ViewModels
                     folder,
                     fileNameWithoutExtension);
 
-                // ---------------------------------------------------------
-                // CSV / TXT modes are implemented directly using outputSheets.
-                // These modes only export the first worksheet because CSV and TXT
-                // cannot contain multiple worksheets.
-                // ---------------------------------------------------------
-
                 if (outputType == "CSV" || outputType == "TXT")
                 {
                     // CSV, TXT and XML hold one sheet, so only the first entry of outputSheets is
@@ -2202,11 +2185,6 @@ namespace PstSplit.ViewModels
 
                     return;
                 }
-
-                // ---------------------------------------------------------
-                // XML mode.
-                // When XML is explicitly selected, always call SaveXml.
-                // ---------------------------------------------------------
 
                 switch (outputType)
                 {
@@ -2242,12 +2220,6 @@ namespace PstSplit.ViewModels
                     // An unrecognised output type goes by the source extension: .xls stays .xls,
                     // and everything else becomes .xlsx.
                     default:
-                        // ---------------------------------------------------------
-                        // Safe fallback.
-                        // If output type is unknown, preserve only the source
-                        // file type behavior. This prevents unnecessary conversion.
-                        // ---------------------------------------------------------
-
                         var sourceExtension = Path.GetExtension(source.Path)
                             .ToLowerInvariant();
 
@@ -2687,7 +2659,7 @@ namespace PstSplit.ViewModels
         {
             try
             {
-                if (!ValidateHeaders()) //for merge excel validte header row
+                if (!ValidateHeaders())
                 {
                     AddProcessedFile("Merge", "", "Header mismatch");
                     return;

@@ -92,9 +92,7 @@ public class ViewPageViewModel : ViewModelBase
                     string selectedPath = fileDialog.FolderName;
                     // The second argument is not read inside the check, so only an empty or
                     // whitespace path is rejected.
-                    bool isInvalidPath = IsInvalidDestinationPath(selectedPath, false);
-                     
-                    if (isInvalidPath)
+                    if (IsInvalidDestinationPath(selectedPath, false))
                     {
                         MessageBox.Show("Invalid destination path. Please select another folder.", "Invalid Path", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
